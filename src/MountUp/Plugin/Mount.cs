@@ -407,7 +407,7 @@ namespace MountUp
                 ZDOID riderID = rider.GetZDOID();
 
                 ZDOID occupantID = vehicleZDO.GetZDOID("rider");
-                Transform mountPoint = mount.transform.GetChild(mount.transform.childCount - 1);
+                Transform mountPoint = mount.GetVisual().transform.GetChild(mount.GetVisual().transform.childCount - 1);
 
 
                 if (riderID == occupantID || occupantID == ZDOID.None)
@@ -443,7 +443,7 @@ namespace MountUp
                 ZDOID riderID = rider.GetZDOID();
 
                 ZDOID occupantID = vehicleZDO.GetZDOID("passenger");
-                Transform mountPoint = mount.transform.GetChild(mount.transform.childCount - 2);
+                Transform mountPoint = mount.GetVisual().transform.GetChild(mount.GetVisual().transform.childCount - 2);
 
 
                 if (riderID == occupantID || occupantID == ZDOID.None)

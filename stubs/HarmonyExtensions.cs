@@ -1,0 +1,11 @@
+// Stand-in for HarmonyX's Harmony.UnpatchSelf, which BepInEx ships and Lib.Harmony lacks.
+namespace HarmonyLib
+{
+    public static class HarmonyExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony)
+        {
+            harmony.UnpatchAll(harmony.Id);
+        }
+    }
+}
