@@ -79,7 +79,13 @@ namespace MountUp.Tests
         [Fact]
         public void Refusals_LeaveTheGamesInteractionAndNobodyMounted()
         {
-            using Session session = new Session("[General]\nCanMountWolf = false\nLoxPassenger = false\n");
+            using Session session = new Session("[General]\nCanMountWolf = false\nLoxPassenger = false\n[CustomMounts]\n" +
+                "EnableCustomMounts = true\nCustomMountCount = 1\n[CustomMount 1]\nName = Troll\n");
+            Humanoid troll = Host.SpawnCreature("Troll", Vector3.zero);
+            troll.m_tamed = false;
+            Host.Interact(session.Rider, troll.gameObject, Shift);
+            Assert.False(Mount.isMounted);
+
             Humanoid wolf = Host.SpawnCreature("Wolf", Vector3.zero);
             Host.Interact(session.Rider, wolf.gameObject, Shift);
             Assert.Equal(Time.time, wolf.GetComponent<Tameable>().m_lastPetTime);

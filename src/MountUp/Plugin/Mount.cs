@@ -341,10 +341,10 @@ namespace MountUp
                 ___m_character.GetHoverName();
 
 
-                if (___m_character.IsTamed() && ((mountName.Equals("Lox") && canMountLox.Value) ||
+                if (___m_character.IsTamed() && (((mountName.Equals("Lox") && canMountLox.Value) ||
                                                 (mountName.Equals("Boar") && canMountBoar.Value) ||
                                                 (mountName.Equals("Wolf") && canMountWolf.Value)) ||
-                                                (customMountsEnabled.Value && mountNameDict.ContainsKey(mountName)))
+                                                (customMountsEnabled.Value && mountNameDict.ContainsKey(mountName))))
                 {
                     logger.LogInfo($"{user.GetHoverName()} wants to interact with {___m_character.GetHoverName()}");
 
