@@ -272,18 +272,9 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine(message);
     }
 
-    public class Collider : Component
-    {
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-    }
-
-    public class CapsuleCollider : Collider
+    public class CapsuleCollider : Component
     {
         public float height { get; set; }
         public Vector3 center { get; set; }
-    }
-
-    public class Rigidbody : Component
-    {
     }
 }

@@ -665,7 +665,6 @@ namespace MountUp
                 if (isMounted)
                 {
                     CapsuleCollider collider = __instance.m_collider;
-                    Rigidbody attachedBody = ((Collider)__instance.m_collider).attachedRigidbody;
 
                     collider.height = smushHeight;
                     collider.center = smushCenter;
@@ -682,7 +681,6 @@ namespace MountUp
             private static void Prefix(Player __instance)
             {
                 CapsuleCollider collider = __instance.m_collider;
-                Rigidbody attachedBody = ((Collider)__instance.m_collider).attachedRigidbody;
 
                 collider.height = origHeight;
                 collider.center = origCenter;
