@@ -169,7 +169,7 @@ namespace MountUp
 
                     LevelEffects levelEffects = __instance.GetComponentInChildren<LevelEffects>();
                     float modifier = 1f;
-                    if ((bool)levelEffects && character.GetLevel() > 1)
+                    if (levelEffects && character.GetLevel() > 1)
                     {
                         int level = Mathf.Min(levelEffects.m_levelSetups.Count + 1, character.GetLevel());
                         modifier = levelEffects.m_levelSetups[level - 2].m_scale;
@@ -188,7 +188,7 @@ namespace MountUp
                     mount.transform.parent = character.GetVisual().transform;
                     mount.transform.rotation = __instance.transform.rotation;
                     //Move Mount forward(blue) up(green) right(red) so we are on their back
-                    Vector3 mountPoint = new Vector3(0f, 0f, 0f);
+                    Vector3 mountPoint = Vector3.zero;
                     switch (mountName)
                     {
                         case "Lox":
@@ -218,7 +218,7 @@ namespace MountUp
                 if (gameObject != null)
                 {
                     Character targetCharacter = gameObject.GetComponent<Character>();
-                    if ((bool)targetCharacter)
+                    if (targetCharacter)
                     {
                         targetCharacter.GetBaseAI().enabled = false;
 
@@ -232,7 +232,7 @@ namespace MountUp
                 if (gameObject != null)
                 {
                     Character targetCharacter = gameObject.GetComponent<Character>();
-                    if ((bool)targetCharacter)
+                    if (targetCharacter)
                     {
                         targetCharacter.GetBaseAI().enabled = true;
                         targetCharacter.GetBaseAI().SetPatrolPoint();
@@ -246,7 +246,7 @@ namespace MountUp
                 if (gameObject != null)
                 {
                     Character targetCharacter = gameObject.GetComponent<Character>();
-                    if ((bool)targetCharacter)
+                    if (targetCharacter)
                     {
                         if (movedir != Vector3.zero)
                         {
@@ -358,7 +358,7 @@ namespace MountUp
 
                             GameObject mountVisual = ___m_character.GetVisual();
                             Transform attachTo;
-                            Vector3 attachLocalPos = new Vector3(0f, 0f, 0f);
+                            Vector3 attachLocalPos = Vector3.zero;
 
                             Transform mountPoint = mountVisual.transform.GetChild(mountVisual.transform.childCount - 1);
                             Transform passengerMount = mountVisual.transform.GetChild(mountVisual.transform.childCount - 2);
@@ -501,15 +501,13 @@ namespace MountUp
                         transform = { parent = playerVisual.transform }
                     };
                     Vector3 localPosition = new Vector3(0f, 0.6997871f, -0.2250879f);
-                    Quaternion rotation = new Quaternion();
-                    rotation = playerVisual.transform.rotation;
-                    attachPoint.transform.rotation = rotation;
+                    attachPoint.transform.rotation = playerVisual.transform.rotation;
                     attachPoint.transform.localPosition = localPosition;
 
 
 
                     Transform attachTo = attachPoint.transform;
-                    Vector3 attachLocalPos = new Vector3(0f, 0f, 0f);
+                    Vector3 attachLocalPos = Vector3.zero;
                     string attachAnimation = "attach_chair";
                     __instance.AttachStart(attachTo, false, false, attachAnimation, attachLocalPos);
                 }
