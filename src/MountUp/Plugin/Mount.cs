@@ -443,7 +443,7 @@ namespace MountUp
                 ZDOID riderID = rider.GetZDOID();
 
                 ZDOID occupantID = vehicleZDO.GetZDOID("passenger");
-                Transform mountPoint = mount.GetVisual().transform.GetChild(mount.GetVisual().transform.childCount - 2);
+                Transform passengerMount = mount.GetVisual().transform.GetChild(mount.GetVisual().transform.childCount - 2);
 
 
                 if (riderID == occupantID || occupantID == ZDOID.None)
@@ -456,8 +456,8 @@ namespace MountUp
                 {
                     if (player.GetZDOID() == occupantID)
                     {
-                        logger.LogInfo($"Distance: {Vector3.Distance(player.transform.position, mountPoint.transform.position)}");
-                        if (Vector3.Distance(player.transform.position, mountPoint.transform.position) > 4)
+                        logger.LogInfo($"Distance: {Vector3.Distance(player.transform.position, passengerMount.transform.position)}");
+                        if (Vector3.Distance(player.transform.position, passengerMount.transform.position) > 4)
                         {
                             logger.LogInfo("Current Passenger Distant");
                             return true;
@@ -543,9 +543,9 @@ namespace MountUp
                             break;
                     }
 
-                    float baseDrainPerSecord = 5f * staminaModifier;
-                    __instance.m_seman.ModifyRunStaminaDrain(baseDrainPerSecord, ref baseDrainPerSecord);
-                    __instance.UseStamina(dt * baseDrainPerSecord);
+                    float baseDrainPerSecond = 5f * staminaModifier;
+                    __instance.m_seman.ModifyRunStaminaDrain(baseDrainPerSecond, ref baseDrainPerSecond);
+                    __instance.UseStamina(dt * baseDrainPerSecond);
                 }
             }
         }
@@ -599,12 +599,12 @@ namespace MountUp
                     mount = null;
                     return;
                 }
-                Vector3 vector = ___m_lookDir;
+                Vector3 lookDir = ___m_lookDir;
                 if (!mount.IsFlying())
                 {
-                    vector.y = 0f;
+                    lookDir.y = 0f;
                 }
-                vector.Normalize();
+                lookDir.Normalize();
                 if (movedir != Vector3.zero)
                 {
 
@@ -620,7 +620,7 @@ namespace MountUp
 
                         __instance.m_run = run;
                     }
-                    movedir = movedir.z * vector + movedir.x * Vector3.Cross(Vector3.up, vector);
+                    movedir = movedir.z * lookDir + movedir.x * Vector3.Cross(Vector3.up, lookDir);
                 }
                 if (Time.time - m_sendMountControlTime > 0.2f)
                 {
