@@ -338,7 +338,6 @@ namespace MountUp
 
                 string mountName = ___m_character.name.Substring(0, ___m_character.name.Length - 7);
 
-                ___m_character.GetHoverName();
 
 
                 if (___m_character.IsTamed() && (((mountName.Equals("Lox") && canMountLox.Value) ||
