@@ -339,7 +339,6 @@ namespace MountUp
                 string mountName = ___m_character.name.Substring(0, ___m_character.name.Length - 7);
 
 
-
                 if (___m_character.IsTamed() && (((mountName.Equals("Lox") && canMountLox.Value) ||
                                                 (mountName.Equals("Boar") && canMountBoar.Value) ||
                                                 (mountName.Equals("Wolf") && canMountWolf.Value)) ||
